@@ -125,6 +125,7 @@ namespace JaltaRel.Connect {
       var s=Tekst("serwer"); if(!String.IsNullOrEmpty(s))return s;
       return DOMYSLNY_SERWER;
     }}
+    static string Aktualizacje{get{ var e=Environment.GetEnvironmentVariable("LPC_AKTUALIZACJE"); return !String.IsNullOrEmpty(e)?e:AKTUALIZACJE; }}
     static Dictionary<string,object> StaleHaslo{get{object v; return ustawienia.TryGetValue("staleHaslo",out v)?v as Dictionary<string,object>:null;}}
 
     static bool DostepBezObslugi{get{
@@ -421,7 +422,7 @@ namespace JaltaRel.Connect {
       try{
         if(reczne)WyslijAkt("sprawdzam");
         // The tick value makes each URL unique so no cache answers with an old version file.
-        var zapytanie=Zapytanie(AKTUALIZACJE+"wersja.json?t="+DateTime.UtcNow.Ticks);
+        var zapytanie=Zapytanie(Aktualizacje+"wersja.json?t="+DateTime.UtcNow.Ticks);
         string txt;
         using(var odp=(HttpWebResponse)await ZCzasem(zapytanie.GetResponseAsync(),30000,zapytanie))
         using(var s=new StreamReader(odp.GetResponseStream(),Encoding.UTF8))txt=await ZCzasem(s.ReadToEndAsync(),30000,zapytanie);
@@ -453,7 +454,7 @@ namespace JaltaRel.Connect {
       var tmp=Path.Combine(Path.GetTempPath(),plik);
       try{
         WyslijAkt("pobieram",Polacz(akt,new Dictionary<string,object>{{"postep",0}}));
-        var zapytanie=Zapytanie(AKTUALIZACJE+Uri.EscapeDataString(plik));
+        var zapytanie=Zapytanie(Aktualizacje+Uri.EscapeDataString(plik));
         using(var odp=(HttpWebResponse)await ZCzasem(zapytanie.GetResponseAsync(),30000,zapytanie))
         using(var s=odp.GetResponseStream())
         using(var f=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None))

@@ -15,6 +15,9 @@ using System.Windows.Forms;
 
 namespace JaltaRel.Connect
 {
+    /// Obsługa wywołań ze strony: nazwa i argumenty, wynik (także Task) wraca do strony.
+    internal delegate object Obsluga(string nazwa, object[] a);
+
     /// Okno programu z przeglądarką. Samo obsługuje tylko własny pasek tytułu
     /// i sterowanie oknem, resztę wiadomości przekazuje dalej.
     internal class Okno : Form
