@@ -262,7 +262,8 @@ namespace JaltaRel.Connect {
       t.Start();
     }
 
-    static void ZatrzymajHosta(){ try{ if(host!=null&&!host.HasExited)host.Kill(); }catch{} }
+    // The old ID file goes with the host, so the timer cannot read the old ID and password back.
+    static void ZatrzymajHosta(){ try{ if(host!=null&&!host.HasExited)host.Kill(); }catch{} try{ if(plikId!=null)File.Delete(plikId); }catch{} }
 
     static Dictionary<string,object> UstawStaleHaslo(string h){
       Func<string,Dictionary<string,object>> blad=(b)=>new Dictionary<string,object>{{"ok",false},{"blad",b}};

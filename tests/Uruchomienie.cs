@@ -102,6 +102,12 @@ namespace JaltaRel.Connect.Tests
         /// The app's own status event with the host's ID and password.
         public JsonNode Online() => Zdarzenie("status", d => (string)d["stan"] == "online");
 
+        /// Every process started for this run: they all carry its TMPDIR.
+        public Process[] Procesy() => Process.GetProcesses().Where(p =>
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/environ").Contains("TMPDIR=" + Tmp + "\0"); } catch (Exception) { return false; }
+        }).ToArray();
+
         public void Zatrzymaj()
         {
             if (Proces == null) return;
@@ -113,8 +119,7 @@ namespace JaltaRel.Connect.Tests
         {
             Zatrzymaj();
             // host.exe and installers started by the program are ended too.
-            foreach (var p in Process.GetProcesses())
-                try { if (File.ReadAllText("/proc/" + p.Id + "/environ").Contains("TMPDIR=" + Tmp + "\0")) p.Kill(true); } catch (Exception) { }
+            foreach (var p in Procesy()) try { p.Kill(true); } catch (Exception) { }
             try { Directory.Delete(Katalog, true); } catch (Exception) { }
         }
     }
