@@ -331,9 +331,6 @@ namespace JaltaRel.Connect
                     if (Directory.Exists(stary) && !Directory.Exists(CEL)) Przenies(stary, CEL);
                     throw new Exception("Nie mogę przenieść nowej wersji na miejsce poprzedniej.");
                 }
-                // Skróty celu testowego (CEL\_skroty) zostają, jak skróty na pulpicie i w menu Start.
-                if (TEST_CEL != null && Directory.Exists(Path.Combine(stary, "_skroty")))
-                    Bezpiecznie("skróty", () => Directory.Move(Path.Combine(stary, "_skroty"), Path.Combine(CEL, "_skroty")));
                 // If the old folder cannot be removed now (for example because a file is still
                 // locked), cmd removes it 30 seconds later instead, and the install still counts
                 // as successful.

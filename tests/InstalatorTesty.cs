@@ -103,13 +103,16 @@ namespace JaltaRel.Connect.Tests
         [Fact]
         public void Instaluj_KierujeSkrotNaPulpicieZInnegoFolderuNaZainstalowany()
         {
+            // Bez --cel: folder, pulpit i rejestr Mono leżą w HOME tego testu.
             using var u = new Uruchomienie();
-            string cel = Path.Combine(u.Katalog, "cel"), inny = Path.Combine(u.Katalog, "cez");
-            Assert.True((bool)Instaluj(u, cel, true)["ok"]);
-            Przestaw(Lnk(cel, "Pulpit"), cel, inny);
-            Assert.True((bool)Instaluj(u, cel, false)["ok"]);
-            Assert.True(Ma(Lnk(cel, "Pulpit"), Exe(cel)));
-            Assert.False(Ma(Lnk(cel, "Pulpit"), Exe(inny)));
+            string cel = Path.Combine(u.Home, ".local", "share", "Programs", NAZWA), lnk = Path.Combine(u.Home, "Desktop", NAZWA + ".lnk");
+            Assert.True((bool)u.Start(null, "--instalator").Wywolaj("instalator:instaluj", new { pulpit = true })["w"]["ok"]);
+            Zamknij(u);
+            Assert.Contains("1.0.0", File.ReadAllText(Path.Combine(u.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", NAZWA.ToLowerInvariant(), "values.xml")));
+            Przestaw(lnk, cel, cel.Replace("Programs", "Programz"));
+            Assert.True((bool)u.Start(null, "--instalator").Wywolaj("instalator:instaluj", new { pulpit = false })["w"]["ok"]);
+            Zamknij(u);
+            Assert.True(Ma(lnk, Exe(cel)));
         }
 
         [Fact]
