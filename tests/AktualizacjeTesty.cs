@@ -80,13 +80,6 @@ cp ""$0"" bez.exe; cp JaltaRel.exe zmieniony.exe; printf X | dd of=zmieniony.exe
         /// The manual check: "sprawdzam", then its answer.
         JsonNode Sprawdz() { u.Wywolaj("sprawdz-aktualizacje"); Akt("sprawdzam"); return Akt("dostepna", "aktualna", "blad"); }
 
-        /// Command lines of the processes running with this run's TMPDIR (the app, its host.exe, the installer).
-        IEnumerable<string> Procesy() => Directory.GetDirectories("/proc").Select(d =>
-        {
-            try { return File.ReadAllText(d + "/environ").Contains("TMPDIR=" + u.Tmp + "\0") ? File.ReadAllText(d + "/cmdline") : null; }
-            catch (Exception) { return null; }
-        }).Where(c => c != null).ToList();
-
         [Fact]
         public void SprawdzaPobieraUruchamiaInstalatorIKonczySie()
         {
@@ -98,9 +91,9 @@ cp ""$0"" bez.exe; cp JaltaRel.exe zmieniony.exe; printf X | dd of=zmieniony.exe
             Akt("instaluje");
             // The window is visible, so no --w-tle.
             var instalator = Path.Combine(u.Tmp, "JaltaRel.exe") + "\0--aktualizuj\0";
-            Uruchomienie.Az(() => Procesy().Any(c => c.EndsWith(instalator)), 30, "instalatora z --aktualizuj");
+            Uruchomienie.Az(() => u.Polecenia().Any(c => c.EndsWith(instalator)), 30, "instalatora z --aktualizuj");
             Assert.True(u.Proces.WaitForExit(30000), "program się nie zakończył");
-            Uruchomienie.Az(() => !Procesy().Any(c => c.Contains("host.exe")), 30, "końca host.exe");
+            Uruchomienie.Az(() => !u.Polecenia().Any(c => c.Contains("host.exe")), 30, "końca host.exe");
         }
 
         [Fact]

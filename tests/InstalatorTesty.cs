@@ -56,11 +56,7 @@ namespace JaltaRel.Connect.Tests
         static string Uruchomiony(Uruchomienie u, string exe)
         {
             string w = null;
-            Uruchomienie.Az(() => (w = Directory.GetDirectories("/proc").Select(d =>
-            {
-                try { return File.ReadAllText(d + "/environ").Contains("TMPDIR=" + u.Tmp + "\0") ? File.ReadAllText(d + "/cmdline") : null; }
-                catch (Exception) { return null; }
-            }).FirstOrDefault(c => c != null && c.Contains(exe + "\0"))) != null, 60, "uruchomienia " + exe);
+            Uruchomienie.Az(() => (w = u.Polecenia().FirstOrDefault(c => c.Contains(exe + "\0"))) != null, 60, "uruchomienia " + exe);
             return w;
         }
 

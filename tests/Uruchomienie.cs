@@ -108,6 +108,9 @@ namespace JaltaRel.Connect.Tests
             try { return File.ReadAllText("/proc/" + p.Id + "/environ").Contains("TMPDIR=" + Tmp + "\0"); } catch (Exception) { return false; }
         }).ToArray();
 
+        /// Their command lines, arguments separated by NUL.
+        public string[] Polecenia() => Procesy().Select(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline"); } catch (Exception) { return ""; } }).ToArray();
+
         public void Zatrzymaj()
         {
             if (Proces == null) return;
