@@ -13,11 +13,7 @@ namespace JaltaRel.Connect.Tests
     /// The app's jobs (Aplikacja), each through the page messages of a started program.
     public class AplikacjaTesty
     {
-        static string Run(Uruchomienie u)
-        {
-            var p = Path.Combine(u.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
-            return File.Exists(p) ? File.ReadAllText(p) : "";
-        }
+        static string Run(Uruchomienie u) => u.Rejestr("software/microsoft/windows/currentversion/run");
 
         static string Polecenie(string plik, string argumenty)
         {

@@ -104,7 +104,7 @@ namespace JaltaRel.Connect.Tests
             string cel = Path.Combine(u.Home, ".local", "share", "Programs", NAZWA), lnk = Path.Combine(u.Home, "Desktop", NAZWA + ".lnk");
             Assert.True((bool)u.Start(null, "--instalator").Wywolaj("instalator:instaluj", new { pulpit = true })["w"]["ok"]);
             Zamknij(u);
-            Assert.Contains("1.0.0", File.ReadAllText(Path.Combine(u.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", NAZWA.ToLowerInvariant(), "values.xml")));
+            Assert.Contains("1.0.0", u.Rejestr("software/microsoft/windows/currentversion/uninstall/" + NAZWA));
             Przestaw(lnk, cel, cel.Replace("Programs", "Programz"));
             Assert.True((bool)u.Start(null, "--instalator").Wywolaj("instalator:instaluj", new { pulpit = false })["w"]["ok"]);
             Zamknij(u);

@@ -46,6 +46,13 @@ namespace JaltaRel.Connect.Tests
         public string Bledy { get { lock (bledy) return bledy.ToString(); } }
         public string Ustawienia => File.ReadAllText(Path.Combine(Dane, "ustawienia.json"));
 
+        /// Values of an HKCU key as Mono keeps them under HOME ("" when the key has none).
+        public string Rejestr(string klucz)
+        {
+            var p = Path.Combine(Home, ".mono", "registry", "CurrentUser", klucz.ToLowerInvariant(), "values.xml");
+            return File.Exists(p) ? File.ReadAllText(p) : "";
+        }
+
         public Uruchomienie Start(string exe = null, params string[] argumenty)
         {
             wiadomosci.Clear();
