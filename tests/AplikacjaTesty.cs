@@ -128,9 +128,9 @@ namespace JaltaRel.Connect.Tests
         {
             using var u = new Uruchomienie().Start();
             Assert.True((bool)u.Wywolaj("kopiuj", "123 456 789 zażółć")["w"]);
-            Assert.Equal("123 456 789 zażółć", Polecenie("xclip", "-o -selection clipboard"));
+            Uruchomienie.Az(() => Polecenie("xclip", "-o -selection clipboard") == "123 456 789 zażółć", 10, "tekstu w schowku");
             u.Wywolaj("kopiuj", "");
-            Assert.Equal(" ", Polecenie("xclip", "-o -selection clipboard"));
+            Uruchomienie.Az(() => Polecenie("xclip", "-o -selection clipboard") == " ", 10, "spacji w schowku");
         }
 
         [Fact]
