@@ -203,6 +203,7 @@ namespace JaltaRel.Connect {
         NaUI(delegate{
           int code=-1; try{code=ten.ExitCode;}catch{}
           Log("host: koniec "+code);
+          ten.Dispose();   // uchwyt i potoki zakończonego hosta: restart tworzy nowy Process
           // An older process exiting late must not clear the reference to a newer host that has
           // already started.
           if(ReferenceEquals(host,ten)){host=null;sesjeHosta=0;}
@@ -278,12 +279,13 @@ namespace JaltaRel.Connect {
       // A 16-byte random salt and 300000 iterations give a 32-byte hash. Salt and hash are stored
       // as 32 and 64 hex characters.
       using(var pbkdf=new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(h),sol,ITERACJE_HASLA,HashAlgorithmName.SHA256)) hash=pbkdf.GetBytes(32);
+      var poprzednie=new Dictionary<string,object>(ustawienia);   // bez zapisu wracają poprzednie ustawienia
       ustawienia["staleHaslo"]=new Dictionary<string,object>{
         {"iteracje",ITERACJE_HASLA},{"sol",Hex(sol)},{"skrot",Hex(hash)},
         {"ustawiono",DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")}
       };
       if(!ustawienia.ContainsKey("autostart"))ustawienia["autostart"]=true;   // bez autostartu dostęp bez obsługi kończyłby się po restarcie komputera
-      ZapiszUstawienia();
+      if(!ZapiszUstawienia()){ ustawienia=poprzednie; return blad("Nie mogę zapisać ustawień, więc stałe hasło zostaje bez zmian."); }
       // Autostart is applied and the host restarted so the new hash reaches the host through its
       // environment.
       ZastosujAutostart();
