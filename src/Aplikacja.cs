@@ -18,7 +18,7 @@ namespace JaltaRel.Connect {
     const string DOMYSLNY_SERWER="wss://connect.jaltarel.example:5938/ws";
     const string AKTUALIZACJE="https://aktualizacje.jaltarel.example/connect/";
     const int ITERACJE_HASLA=300000;
-    const string NAZWA_AUTOSTARTU="JaltaRel Connect";
+    const string NAZWA="JaltaRel Connect";
     const string KLUCZ_RUN=@"Software\Microsoft\Windows\CurrentVersion\Run";
 
     static Okno okno;
@@ -307,12 +307,12 @@ namespace JaltaRel.Connect {
       if(Program.Dev)return;
       try{
         using(var run=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(KLUCZ_RUN)){
-          if(Autostart)run.SetValue(NAZWA_AUTOSTARTU,"\""+System.Windows.Forms.Application.ExecutablePath+"\" --autostart");
-          else if(run.GetValue(NAZWA_AUTOSTARTU)!=null)run.DeleteValue(NAZWA_AUTOSTARTU,false);
+          if(Autostart)run.SetValue(NAZWA,"\""+System.Windows.Forms.Application.ExecutablePath+"\" --autostart");
+          else if(run.GetValue(NAZWA)!=null)run.DeleteValue(NAZWA,false);
         }
         // A disabled entry under StartupApproved would keep Windows from starting the program even
         // with the Run value present. It is deleted so turning autostart on takes effect.
-        if(Autostart) using(var zatw=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run",true)) if(zatw!=null&&zatw.GetValue(NAZWA_AUTOSTARTU)!=null)zatw.DeleteValue(NAZWA_AUTOSTARTU,false);
+        if(Autostart) using(var zatw=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run",true)) if(zatw!=null&&zatw.GetValue(NAZWA)!=null)zatw.DeleteValue(NAZWA,false);
       }catch(Exception e){ Log("autostart: "+e.Message); }
     }
 
@@ -336,7 +336,7 @@ namespace JaltaRel.Connect {
 
     static void UtworzTray(){
       if(tray!=null)return;
-      tray=new NotifyIcon{Text=NAZWA_AUTOSTARTU,Visible=true};
+      tray=new NotifyIcon{Text=NAZWA,Visible=true};
       try{ tray.Icon=new Icon(Path.Combine(Program.Folder,"assets","icon.ico"),SystemInformation.SmallIconSize); }catch{ tray.Icon=okno!=null?okno.Icon:null; }
       var menu=new ContextMenu();
       menu.MenuItems.Add("Otwórz JaltaRel Connect",delegate{PokazOkno();});
@@ -350,7 +350,7 @@ namespace JaltaRel.Connect {
     static void OdswiezTray(){
       if(tray==null)return;
       // The ID is grouped in threes: "123456789" becomes "123 456 789".
-      var t=NAZWA_AUTOSTARTU+(hostInfo!=null?" · ID "+Regex.Replace((string)hostInfo["id"],@"(\d{3})(?=\d)","$1 "):"")+(DostepBezObslugi?" · dostęp bez obsługi":"");
+      var t=NAZWA+(hostInfo!=null?" · ID "+Regex.Replace((string)hostInfo["id"],@"(\d{3})(?=\d)","$1 "):"")+(DostepBezObslugi?" · dostęp bez obsługi":"");
       // The tooltip is capped at 63 characters.
       tray.Text=t.Length>63?t.Substring(0,63):t;   // limit NOTIFYICONDATA
     }
@@ -461,21 +461,21 @@ namespace JaltaRel.Connect {
         using(var odp=(HttpWebResponse)await ZCzasem(zapytanie.GetResponseAsync(),30000,zapytanie))
         using(var s=odp.GetResponseStream())
         using(var f=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None))
-        using(var skrut=SHA256.Create()){
+        using(var skrot=SHA256.Create()){
           var rozmiar=odp.ContentLength; long pobrano=0; var bufor=new byte[81920]; int czytaj; var ostatni=Environment.TickCount;
           // Each read has its own 60 s limit, so a stalled connection fails even if the overall
           // download is long.
           while((czytaj=await ZCzasem(s.ReadAsync(bufor,0,bufor.Length),60000,zapytanie))>0){
-            skrut.TransformBlock(bufor,0,czytaj,null,0);
+            skrot.TransformBlock(bufor,0,czytaj,null,0);
             await f.WriteAsync(bufor,0,czytaj); pobrano+=czytaj;
             // Progress goes to the page at most about every 120 ms. Without a known length no
             // progress is sent.
             if(rozmiar>0&&Environment.TickCount-ostatni>120){ ostatni=Environment.TickCount; WyslijAkt("pobieram",Polacz(akt,new Dictionary<string,object>{{"postep",pobrano/(double)rozmiar}})); }
           }
-          skrut.TransformFinalBlock(new byte[0],0,0);
-          var ok=(string)akt["sha256"];
+          skrot.TransformFinalBlock(new byte[0],0,0);
+          var oczekiwana=(string)akt["sha256"];
           // An empty checksum in the version file is treated as a mismatch, never as a pass.
-          if(String.IsNullOrEmpty(ok)||!String.Equals(Hex(skrut.Hash),ok,StringComparison.OrdinalIgnoreCase))
+          if(String.IsNullOrEmpty(oczekiwana)||!String.Equals(Hex(skrot.Hash),oczekiwana,StringComparison.OrdinalIgnoreCase))
             throw new Exception("suma kontrolna się nie zgadza");
         }
         // The signature is checked after the file stream is closed, on the complete file.
@@ -500,9 +500,9 @@ namespace JaltaRel.Connect {
       if(instaluje)return;
       // The signature is checked again right before launch, since the file has sat in the temp
       // folder since download.
-      var odpowiedz=Podpis.Sprawdz(plik);
-      if(odpowiedz!=null){
-        Log("aktualizacja odrzucona, podpis instalatora: "+odpowiedz);
+      var blad=Podpis.Sprawdz(plik);
+      if(blad!=null){
+        Log("aktualizacja odrzucona, podpis instalatora: "+blad);
         try{File.Delete(plik);}catch{}
         pobranyPlik=null;
         WyslijAkt("blad",Polacz(a,new Dictionary<string,object>{{"komunikat","Pobrana aktualizacja nie ma ważnego podpisu JaltaRel."}}));
@@ -513,10 +513,10 @@ namespace JaltaRel.Connect {
       Log("instaluję aktualizację "+a["wersja"]);
       WyslijAkt("instaluje",a);
       // If the window is hidden, the installer is told to run in the background.
-      var domyslna=okno!=null&&!okno.IsDisposed&&!okno.Visible;
+      var ukryte=okno!=null&&!okno.IsDisposed&&!okno.Visible;
       try{
         Win.AllowSetForegroundWindow(-1);   // ASFW_ANY: instalator może wysunąć swoje okno na wierzch
-        Uruchamianie.Start(plik,"--aktualizuj"+(domyslna?" --w-tle":""),Path.GetTempPath());
+        Uruchamianie.Start(plik,"--aktualizuj"+(ukryte?" --w-tle":""),Path.GetTempPath());
       }catch(Exception ex){ instaluje=false; Log("uruchomienie aktualizacji: "+ex.Message); WyslijAkt("blad",Polacz(a,new Dictionary<string,object>{{"komunikat","Nie udało się uruchomić aktualizacji."}})); return; }
       // The 700 ms delay lets the "installing" message reach the page before the program exits.
       Opoznij(700,Zakoncz);
@@ -640,9 +640,9 @@ namespace JaltaRel.Connect {
       // %APPDATA%\JaltaRel Connect; LPC_DANE to osobny katalog (dane + ustawienia).
       var appData=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
       var wymus=Environment.GetEnvironmentVariable("LPC_DANE");
-      daneFolder=!String.IsNullOrEmpty(wymus)?wymus:Path.Combine(appData,NAZWA_AUTOSTARTU);
+      daneFolder=!String.IsNullOrEmpty(wymus)?wymus:Path.Combine(appData,NAZWA);
       // Profil WebView2 to pamięć podręczna: trzymamy go w LocalAppData, a ustawienia zostają w AppData.
-      daneLokalne=!String.IsNullOrEmpty(wymus)?Path.Combine(wymus,"lokalne"):Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),NAZWA_AUTOSTARTU);
+      daneLokalne=!String.IsNullOrEmpty(wymus)?Path.Combine(wymus,"lokalne"):Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),NAZWA);
       bool onlyOne;
       // The name gets a suffix for a custom LPC_DANE, so copies with separate data folders can run
       // side by side.
@@ -656,7 +656,7 @@ namespace JaltaRel.Connect {
       ZastosujAutostart();
       var webview=Path.Combine(daneLokalne,"WebView2");
       PrzeniesDaneElectrona(webview);
-      okno=new Okno(Path.Combine(Program.Folder,"ui","index.html"),"lpc",NAZWA_AUTOSTARTU,
+      okno=new Okno(Path.Combine(Program.Folder,"ui","index.html"),"lpc",NAZWA,
                     new Size(960,640),new Size(840,580),true,webview,Program.Dev);
       okno.Obsluga=Obsluga;
       // Closing hides to the tray only when unattended access is on. Otherwise the window really
@@ -698,6 +698,6 @@ namespace JaltaRel.Connect {
 
     static async Task UruchomOkno(){ try{ await okno.Uruchom(); }catch(Exception e){ Log("okno: "+e);
       if(DostepBezObslugi){ UtworzTray(); OdswiezTray(); tray.ShowBalloonTip(15000,"JaltaRel Connect działa bez okna","Okno nie mogło się otworzyć (składnik Microsoft WebView2). Ten komputer jest dalej dostępny po ID i stałym haśle.",ToolTipIcon.Warning); }
-      else{ MessageBox.Show("Nie udało się otworzyć okna JaltaRel Connect.\n\n"+e.Message+"\n\nZaktualizuj system Windows albo zainstaluj „Microsoft Edge WebView2 Runtime” i uruchom JaltaRel Connect ponownie.",NAZWA_AUTOSTARTU,MessageBoxButtons.OK,MessageBoxIcon.Error); Zakoncz(); } } }
+      else{ MessageBox.Show("Nie udało się otworzyć okna JaltaRel Connect.\n\n"+e.Message+"\n\nZaktualizuj system Windows albo zainstaluj „Microsoft Edge WebView2 Runtime” i uruchom JaltaRel Connect ponownie.",NAZWA,MessageBoxButtons.OK,MessageBoxIcon.Error); Zakoncz(); } } }
   }
 }
