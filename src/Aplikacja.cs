@@ -87,7 +87,7 @@ namespace JaltaRel.Connect {
       var k=Tekst("kluczId");
       if(k==null||!Regex.IsMatch(k,"^[0-9a-f]{64}$")){
         var b=new byte[32];
-        using(var p=System.Security.Cryptography.RandomNumberGenerator.Create()) p.GetBytes(b);
+        using(var p=RandomNumberGenerator.Create()) p.GetBytes(b);
         ustawienia["kluczId"]=Hex(b);
         // If the save fails the new key is dropped again, so the next call tries to create and
         // save one afresh instead of keeping a key that only lives in memory.
@@ -98,7 +98,7 @@ namespace JaltaRel.Connect {
       string host;
       // A server string that does not parse as a URI is used whole, lowercased, as the host part.
       try{ host=new Uri(serwer).Host.ToLowerInvariant(); }catch{ host=serwer.ToLowerInvariant(); }
-      using(var m=new System.Security.Cryptography.HMACSHA256(Encoding.ASCII.GetBytes(k)))
+      using(var m=new HMACSHA256(Encoding.ASCII.GetBytes(k)))
         return Hex(m.ComputeHash(Encoding.UTF8.GetBytes("jaltarel-connect-id|"+host)));
     }
 
@@ -274,7 +274,7 @@ namespace JaltaRel.Connect {
       if(Regex.IsMatch(h,@"^\d+$")&&h.Length<10)return blad("Same cyfry łatwo zgadnąć: dodaj litery albo użyj co najmniej 10 cyfr.");
       if(Regex.IsMatch(h,@"^\s|\s$"))return blad("Hasło nie może zaczynać się ani kończyć spacją.");
       var sol=new byte[16];
-      using(var r=System.Security.Cryptography.RandomNumberGenerator.Create()) r.GetBytes(sol);
+      using(var r=RandomNumberGenerator.Create()) r.GetBytes(sol);
       byte[] hash;
       // A 16-byte random salt and 300000 iterations give a 32-byte hash. Salt and hash are stored
       // as 32 and 64 hex characters.
@@ -306,13 +306,13 @@ namespace JaltaRel.Connect {
     static void ZastosujAutostart(){
       if(Program.Dev)return;
       try{
-        using(var run=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(KLUCZ_RUN)){
-          if(Autostart)run.SetValue(NAZWA,"\""+System.Windows.Forms.Application.ExecutablePath+"\" --autostart");
+        using(var run=Registry.CurrentUser.CreateSubKey(KLUCZ_RUN)){
+          if(Autostart)run.SetValue(NAZWA,"\""+Application.ExecutablePath+"\" --autostart");
           else if(run.GetValue(NAZWA)!=null)run.DeleteValue(NAZWA,false);
         }
         // A disabled entry under StartupApproved would keep Windows from starting the program even
         // with the Run value present. It is deleted so turning autostart on takes effect.
-        if(Autostart) using(var zatw=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run",true)) if(zatw!=null&&zatw.GetValue(NAZWA)!=null)zatw.DeleteValue(NAZWA,false);
+        if(Autostart) using(var zatw=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run",true)) if(zatw!=null&&zatw.GetValue(NAZWA)!=null)zatw.DeleteValue(NAZWA,false);
       }catch(Exception e){ Log("autostart: "+e.Message); }
     }
 
@@ -343,7 +343,7 @@ namespace JaltaRel.Connect {
       menu.MenuItems.Add("-");
       menu.MenuItems.Add("Zakończ (komputer przestanie być dostępny)",delegate{Zakoncz();});
       tray.ContextMenu=menu;
-      tray.MouseClick+=delegate(object s,MouseEventArgs e){ switch(e.Button){case MouseButtons.Left:PokazOkno();break;} };
+      tray.MouseClick+=delegate(object s,MouseEventArgs e){ if(e.Button==MouseButtons.Left)PokazOkno(); };
       tray.DoubleClick+=delegate{ PokazOkno(); };
     }
 
