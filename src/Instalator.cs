@@ -196,7 +196,7 @@ namespace JaltaRel.Connect
         private static void SprzatnijStaryInstalator()
         {
             if (TEST_CEL != null) return;
-            string temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs")
+            string programy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs")
                 .ToLowerInvariant() + "\\";
             using (var klucz = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
             {
@@ -219,7 +219,7 @@ namespace JaltaRel.Connect
                     // contains NAZWA.exe.
                     var m = Regex.Match(odinstaluj, "^\"([^\"]+)\"");
                     string folder = m.Success ? Path.GetDirectoryName(m.Groups[1].Value) : null;
-                    if (folder != null && folder.ToLowerInvariant().StartsWith(temp) &&
+                    if (folder != null && folder.ToLowerInvariant().StartsWith(programy) &&
                         !string.Equals(folder, CEL, StringComparison.OrdinalIgnoreCase) &&
                         File.Exists(Path.Combine(folder, NAZWA + ".exe")))
                     {
@@ -449,7 +449,7 @@ namespace JaltaRel.Connect
             okno.Gotowe += () => { okno.Show(); okno.Activate(); Win.SetForegroundWindow(okno.Handle); };
             // Reading Handle here creates the window handle on this thread, before any code
             // running in the background calls BeginInvoke on the window.
-            IntPtr reka = okno.Handle; // uchwyt w wątku okna
+            _ = okno.Handle; // uchwyt w wątku okna
             okno.Wysrodkuj();
             var kontekst = new ApplicationContext();
             okno.FormClosed += (o, e) => kontekst.ExitThread();

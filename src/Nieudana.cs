@@ -53,12 +53,12 @@ namespace JaltaRel.Connect
             try
             {
                 string[] linie = File.ReadAllLines(Plik);
-                DateTime przelom;
+                DateTime zapisano;
                 // True only for the same version within GODZIN hours: written at 10:00 UTC, it
                 // holds at 15:59 and lapses at 16:00. A missing or malformed file gives false.
                 return linie.Length >= 2 && linie[0].Trim() == wersja
-                    && DateTime.TryParse(linie[1].Trim(), null, DateTimeStyles.RoundtripKind, out przelom)
-                    && DateTime.UtcNow - przelom.ToUniversalTime() < TimeSpan.FromHours(GODZIN);
+                    && DateTime.TryParse(linie[1].Trim(), null, DateTimeStyles.RoundtripKind, out zapisano)
+                    && DateTime.UtcNow - zapisano.ToUniversalTime() < TimeSpan.FromHours(GODZIN);
             }
             catch
             {

@@ -426,8 +426,8 @@ namespace JaltaRel.Connect
             {
                 int ciemny = Ciemny() ? 1 : 0;
                 Win.DwmSetWindowAttribute(Handle, Win.DWMWA_USE_IMMERSIVE_DARK_MODE, ref ciemny, 4);
-                int poza = Win.DWMWCP_ROUND;
-                Win.DwmSetWindowAttribute(Handle, Win.DWMWA_WINDOW_CORNER_PREFERENCE, ref poza, 4);
+                int rogi = Win.DWMWCP_ROUND;
+                Win.DwmSetWindowAttribute(Handle, Win.DWMWA_WINDOW_CORNER_PREFERENCE, ref rogi, 4);
                 // A 1-pixel top margin for fixed-size windows keeps the DWM frame, and with it the
                 // shadow, even though the frame area is given to the client.
                 Win.MARGINS m = new Win.MARGINS { Top = zmienny ? 0 : 1 };
@@ -501,7 +501,7 @@ namespace JaltaRel.Connect
                 }
             }
 
-            if (m.Msg == Win.WM_NCCALC && m.WParam != IntPtr.Zero)
+            if (m.Msg == Win.WM_NCCALCSIZE && m.WParam != IntPtr.Zero)
             {
                 // Bez ramki cały obszar okna należy do strony.
                 if (pelny || !zmienny) { m.Result = IntPtr.Zero; return; }
@@ -509,11 +509,11 @@ namespace JaltaRel.Connect
                 Win.NCCALCSIZE_PARAMS p = (Win.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(Win.NCCALCSIZE_PARAMS));
                 // The top edge is saved before the base call, because the base handler moves it
                 // down by the height of the system caption.
-                int dziura = p.r0.Top;
+                int gora = p.r0.Top;
                 base.WndProc(ref m);
                 p = (Win.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(Win.NCCALCSIZE_PARAMS));
                 // Górna krawędź zostaje na miejscu; zmaksymalizowane okno odsuwa się o ramkę.
-                p.r0.Top = dziura + (Win.IsZoomed(Handle) ? Win.Ramka(Handle, true) : 0);
+                p.r0.Top = gora + (Win.IsZoomed(Handle) ? Win.Ramka(Handle, true) : 0);
                 Marshal.StructureToPtr(p, m.LParam, false);
                 m.Result = IntPtr.Zero;
                 return;

@@ -10,7 +10,7 @@ namespace JaltaRel.Connect
     {
         const string U = "user32.dll", K = "kernel32.dll";
 
-        public const int WM_GETMINMAXINFO = 0x24, WM_WINDOWPOSCHANGING = 0x46, WM_NCCALC = 0x83,
+        public const int WM_GETMINMAXINFO = 0x24, WM_WINDOWPOSCHANGING = 0x46, WM_NCCALCSIZE = 0x83,
             WM_NCLBUTTONDOWN = 0xA1, WM_SYSCOMMAND = 0x112, WM_DPICHANGED = 0x2E0;
         public const int SC_CLOSE = 0xF060, HTCAPTION = 2, HTTOP = 12, HTTOPLEFT = 13, HTTOPRIGHT = 14;
         public const int SW_MAXIMIZE = 3, SW_MINIMIZE = 6, SW_RESTORE = 9;
