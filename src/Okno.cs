@@ -282,7 +282,7 @@ namespace JaltaRel.Connect
         // Minimalizowanie najpierw pyta zegar, tak samo jak Alt+F4.
         public void Minimalizuj() { if (!DoZegara()) Win.ShowWindow(Handle, Win.SW_MINIMIZE); }
         /// <summary>
-        /// A true result from the handler means the timer blocks the action. With no handler
+        /// A true result from the handler means the window went to the tray instead. With no handler
         /// attached, nothing is blocked.
         /// </summary>
         bool DoZegara() { var h = Minimalizowanie; return h != null && h(); }
@@ -349,7 +349,7 @@ namespace JaltaRel.Connect
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            // If minimizing was blocked by the timer, the rest of the handling is skipped.
+            // If minimizing sent the window to the tray instead, the rest of the handling is skipped.
             if (Visible && Zminimalizowane && DoZegara()) return;
             if (Maksymalne != ostatnioMax) { ostatnioMax = Maksymalne; ZglosStan(); }
             UstawPamiec();
@@ -381,7 +381,7 @@ namespace JaltaRel.Connect
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // Only a close started by the user asks the timer. PozwolZamknac and closes from code
+            // Only a close started by the user asks the tray handler. PozwolZamknac and closes from code
             // or from the system pass through without asking.
             if (!PozwolZamknac && e.CloseReason == CloseReason.UserClosing && Zamykanie != null && Zamykanie())
             {

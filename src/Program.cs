@@ -9,7 +9,7 @@ namespace JaltaRel.Connect
     internal static class Program
     {
         /// <summary>
-        /// Folder holding the running executable; reads the static Argumenty field, so it never
+        /// Folder holding the running executable; read from Application.ExecutablePath, so it never
         /// depends on the current directory that Main later changes.
         /// </summary>
         public static readonly string Folder = Path.GetDirectoryName(Application.ExecutablePath);
