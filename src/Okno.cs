@@ -381,7 +381,7 @@ namespace JaltaRel.Connect
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // Only a close started by the user asks the tray handler. PozwolZamknac and closes from code
+            // Only a close by the user asks the tray handler. PozwolZamknac and closes from code
             // or from the system pass through without asking.
             if (!PozwolZamknac && e.CloseReason == CloseReason.UserClosing && Zamykanie != null && Zamykanie())
             {
