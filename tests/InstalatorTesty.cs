@@ -87,7 +87,7 @@ namespace JaltaRel.Connect.Tests
             var w = Instaluj(u, cel, true);
             Assert.True((bool)w["ok"]); Assert.Equal(cel, (string)w["cel"]);
             var pliki = Directory.GetFiles(Uruchomienie.Folder, "*", SearchOption.AllDirectories);
-            Assert.Equal("Kopiuję pliki: 1 z " + pliki.Length, (string)u.Zdarzenie("postep")["opis"]);
+            u.Zdarzenie("postep", d => (string)d["opis"] == "Kopiuję pliki: 1 z " + pliki.Length);   // Mono może zamienić kolejność pierwszych zdarzeń z innego wątku
             Assert.Equal(1.0, (double)u.Zdarzenie("postep", d => (string)d["opis"] == "Gotowe")["ulamek"]);
             foreach (var f in pliki)
                 Assert.Equal(new FileInfo(f).Length, new FileInfo(Path.Combine(cel, Path.GetRelativePath(Uruchomienie.Folder, f))).Length);

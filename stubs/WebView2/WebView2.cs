@@ -5,6 +5,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -125,26 +126,40 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
+        [StructLayout(LayoutKind.Sequential)] struct pollfd { public int fd; public short events, revents; }
+        [DllImport("libc")] static extern int poll(ref pollfd fds, uint nfds, int timeout);
+
         // Standard input is read once for the whole run, on a background thread; each line goes to
-        // the page's current address on the UI thread.
+        // the page's current address on the UI thread. The thread waits in poll with a timeout and
+        // reads only what poll says is there: a thread blocked in a read can keep Mono from ending.
         void Czytaj()
         {
             if (czyta) return;
             czyta = true;
             new Thread(() =>
             {
-                var wejscie = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
-                string linia;
-                while ((linia = wejscie.ReadLine()) != null)
+                var wejscie = Console.OpenStandardInput(0);
+                var bufor = new byte[65536];
+                var linia = new MemoryStream();
+                var p = new pollfd { fd = 0, events = 1 };   // POLLIN
+                while (true)
                 {
-                    if (linia.Trim().Length == 0) continue;
-                    string tekst = linia;
-                    try
+                    if (poll(ref p, 1, 200) <= 0) continue;
+                    int n = wejscie.Read(bufor, 0, bufor.Length);
+                    if (n <= 0) return;
+                    for (int i = 0; i < n; i++)
                     {
-                        kontrolka.BeginInvoke((Action)(() => WebMessageReceived?.Invoke(this,
-                            new CoreWebView2WebMessageReceivedEventArgs { Source = adres, WebMessageAsJson = tekst })));
+                        if (bufor[i] != (byte)'\n') { linia.WriteByte(bufor[i]); continue; }
+                        string tekst = Encoding.UTF8.GetString(linia.ToArray());
+                        linia.SetLength(0);
+                        if (tekst.Trim().Length == 0) continue;
+                        try
+                        {
+                            kontrolka.BeginInvoke((Action)(() => WebMessageReceived?.Invoke(this,
+                                new CoreWebView2WebMessageReceivedEventArgs { Source = adres, WebMessageAsJson = tekst })));
+                        }
+                        catch { return; }
                     }
-                    catch { return; }
                 }
             }) { IsBackground = true }.Start();
         }
