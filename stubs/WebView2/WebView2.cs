@@ -146,11 +146,13 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     if (poll(ref p, 1, 200) <= 0) continue;
                     int n = wejscie.Read(bufor, 0, bufor.Length);
-                    if (n <= 0) return;
+                    // At the end of input a last line without a newline still goes to the page.
+                    bool koniec = n <= 0;
+                    if (koniec) { bufor[0] = (byte)'\n'; n = 1; }
                     for (int i = 0; i < n; i++)
                     {
                         if (bufor[i] != (byte)'\n') { linia.WriteByte(bufor[i]); continue; }
-                        string tekst = Encoding.UTF8.GetString(linia.ToArray());
+                        string tekst = Encoding.UTF8.GetString(linia.ToArray()).TrimEnd('\r');
                         linia.SetLength(0);
                         if (tekst.Trim().Length == 0) continue;
                         try
@@ -160,6 +162,7 @@ namespace Microsoft.Web.WebView2.Core
                         }
                         catch { return; }
                     }
+                    if (koniec) return;
                 }
             }) { IsBackground = true }.Start();
         }
